@@ -100,6 +100,7 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
             if (objectsWorksheets.Count + linksWorksheets.Count == 0)
             {
                 MessageBox.Show("Workbook contains no valid object or link worksheets.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                statWin.Close();
                 return;
             }
 
