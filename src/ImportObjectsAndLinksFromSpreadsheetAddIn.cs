@@ -101,6 +101,8 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
             {
                 MessageBox.Show("Workbook contains no valid object or link worksheets.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 statWin.Close();
+                wb.Close(false);
+                excelApp.Quit();
                 return;
             }
 
@@ -684,6 +686,9 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
                 #endregion
 
             });
+
+            wb.Close(false);
+            excelApp.Quit();
 
             statWin.UpdateProgress(100);
 

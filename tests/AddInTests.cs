@@ -168,6 +168,9 @@ public class AddInTests
         {
             timer.Dispose();
         }
+        // The add-in must have closed the workbook: a file that Excel still holds can't be opened alone.
+        if (File.Exists(workbook))
+            File.Open(workbook, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         return string.Join(Environment.NewLine, messages);
     }
 

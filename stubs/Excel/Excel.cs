@@ -16,18 +16,23 @@ namespace Microsoft.Office.Interop.Excel
     public class Application
     {
         public Workbooks Workbooks { get; } = new Workbooks();
+
+        /// <summary>Ends Excel. There is no Excel process here, so there is nothing to end.</summary>
+        public void Quit()
+        {
+        }
     }
 
     public class Workbooks
     {
-        /// <summary>Reads every worksheet of the file, read-only, and closes it. Only the file name is used.</summary>
+        /// <summary>Reads every worksheet of the file, read-only. As Excel does, it holds the file open
+        /// until the workbook is closed. Only the file name is used.</summary>
         public _Workbook Open(string Filename, object UpdateLinks, object ReadOnly, object Format, object Password,
             object WriteResPassword, object IgnoreReadOnlyRecommended, object Origin, object Delimiter, object Editable,
             object Notify, object Converter, object AddToMru, object Local, object CorruptLoad)
         {
-            var workbook = new _Workbook();
-            using (var stream = File.Open(Filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = ExcelReaderFactory.CreateReader(stream))
+            var workbook = new _Workbook { file = File.Open(Filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) };
+            using (var reader = ExcelReaderFactory.CreateReader(workbook.file, new ExcelReaderConfiguration { LeaveOpen = true }))
             {
                 do
                 {
@@ -43,7 +48,15 @@ namespace Microsoft.Office.Interop.Excel
 
     public class _Workbook
     {
+        internal FileStream file;
+
         public List<Worksheet> Worksheets { get; } = new List<Worksheet>();
+
+        /// <summary>Closes the workbook and lets go of its file. Nothing is saved: it was opened read-only.</summary>
+        public void Close(object SaveChanges)
+        {
+            file.Dispose();
+        }
     }
 
     public class Worksheet
