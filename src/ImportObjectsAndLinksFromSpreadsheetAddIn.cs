@@ -245,6 +245,12 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
                             continue;
                         }
 
+                        if (values[row, xCollumn] == null || values[row, yCollumn] == null)
+                        {
+                            logMessages.Add("Object " + objType + " in row " + row + " of sheet " + sheet.Name + " has no position (Skipped)");
+                            continue;
+                        }
+
                         IIntelligentObject obj = intellObjects.AddFacilityObject(objType);
 
                         objectsCreated++;
@@ -273,9 +279,9 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
 
                             // A column whose header starts with "State" is written to the matching
                             // "<name>Initial" property, not to itself. A cell whose text is
-                            // "initial state" (any case) falls through to the plain property
-                            // instead.
-                            if (propName.StartsWith("State") && propValue.ToLower() != "initial state" && !obj.Properties.GetProperty(propName + "Initial").IsReadOnly)
+                            // "initial state" (any case), or a column without a writable
+                            // "<name>Initial" property, falls through to the plain property instead.
+                            if (propName.StartsWith("State") && propValue.ToLower() != "initial state" && obj.Properties.GetProperty(propName + "Initial")?.IsReadOnly == false)
                                 obj.Properties.SetPropertyValue(propName + "Initial", propValue);
                             else if (!objectProperty.IsReadOnly)
                                 obj.Properties.SetPropertyValue(propName, propValue);
@@ -296,17 +302,16 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
                             if (yCollumn > 0)
                                 obj.Properties.SetPropertyValue("Center", obj.Properties.GetPropertyValue("Center") + Y);
 
-                            if (zCollumn > 0)
+                            if (zCollumn > 0 && values[row, zCollumn] != null)
                             {
                                 Z = values[row, zCollumn].ToString();
                             }
                             obj.Properties.SetPropertyValue("Center", obj.Properties.GetPropertyValue("Center") + "," + Z);
 
                             string nodesValues = null;
-                            // With a node column present, an empty cell in this row would make
-                            // ToString() fail.
+                            // An empty cell in the node column adds no nodes for this row.
                             if (nodesCollumn > 0) //If there are nodes that need to be created
-                                nodesValues = values[row, nodesCollumn].ToString();
+                                nodesValues = values[row, nodesCollumn]?.ToString();
 
 
                             string[] nodesName = null;
@@ -330,128 +335,135 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
                     }
 
                     //Write optional properties Size, Rotation etc. if they exist in the spreadsheet
-                    if (sizeXCollumn > 0)
+                    if (sizeXCollumn > 0 && nameCollumn > 0)
                     {
                         // This second pass finds each object by the text in its Name cell. It
                         // relies on the property loop above having already given the new object
                         // that name.
                         for (int row = startRow; row <= range.Rows.Count; row++)
                         {
-                            if (values[row, typeCollumn] == null)
+                            if (values[row, typeCollumn] == null || values[row, nameCollumn] == null || values[row, sizeXCollumn] == null)
                                 continue;
 
                             string Name = values[row, nameCollumn].ToString().Trim();
 
                             IIntelligentObject selectedObject;
-                            intellObjects.TryGetValue(Name, out selectedObject);
+                            if (!intellObjects.TryGetValue(Name, out selectedObject))
+                                continue;
                             string sizeX = values[row, sizeXCollumn].ToString();
 
-                            if (selectedObject.Properties.GetProperty("Size").IsReadOnly == false)
+                            if (selectedObject.Properties.GetProperty("Size")?.IsReadOnly == false)
                                 selectedObject.Properties.SetPropertyValue("SizeX", sizeX);
                         }
                     }
 
                     // The Y and Z passes, like the X pass, check the "Size" property for read-only
                     // before writing the component.
-                    if (sizeYCollumn > 0)
+                    if (sizeYCollumn > 0 && nameCollumn > 0)
                     {
                         for (int row = startRow; row <= range.Rows.Count; row++)
                         {
-                            if (values[row, typeCollumn] == null)
+                            if (values[row, typeCollumn] == null || values[row, nameCollumn] == null || values[row, sizeYCollumn] == null)
                                 continue;
 
                             string Name = values[row, nameCollumn].ToString().Trim();
                             IIntelligentObject selectedObject;
-                            intellObjects.TryGetValue(Name, out selectedObject);
+                            if (!intellObjects.TryGetValue(Name, out selectedObject))
+                                continue;
                             string sizeY = values[row, sizeYCollumn].ToString();
 
-                            if (selectedObject.Properties.GetProperty("Size").IsReadOnly == false)
+                            if (selectedObject.Properties.GetProperty("Size")?.IsReadOnly == false)
                                 selectedObject.Properties.SetPropertyValue("SizeY", sizeY);
                         }
                     }
 
-                    if (sizeZCollumn > 0)
+                    if (sizeZCollumn > 0 && nameCollumn > 0)
                     {
                         for (int row = startRow; row <= range.Rows.Count; row++)
                         {
-                            if (values[row, typeCollumn] == null)
+                            if (values[row, typeCollumn] == null || values[row, nameCollumn] == null || values[row, sizeZCollumn] == null)
                                 continue;
 
                             string Name = values[row, nameCollumn].ToString().Trim();
                             IIntelligentObject selectedObject;
-                            intellObjects.TryGetValue(Name, out selectedObject);
+                            if (!intellObjects.TryGetValue(Name, out selectedObject))
+                                continue;
                             string sizeZ = values[row, sizeZCollumn].ToString();
 
-                            if (selectedObject.Properties.GetProperty("Size").IsReadOnly == false)
+                            if (selectedObject.Properties.GetProperty("Size")?.IsReadOnly == false)
                                 selectedObject.Properties.SetPropertyValue("SizeZ", sizeZ);
                         }
                     }
-                    if (rotationCollumn > 0)
+                    if (rotationCollumn > 0 && nameCollumn > 0)
                     {
                         for (int row = startRow; row <= range.Rows.Count; row++)
                         {
-                            if (values[row,typeCollumn] == null)
+                            if (values[row,typeCollumn] == null || values[row, nameCollumn] == null || values[row, rotationCollumn] == null)
                                 continue;
 
                             string Name = values[row, nameCollumn].ToString().Trim();
                             IIntelligentObject selectedObject;
-                            intellObjects.TryGetValue(Name, out selectedObject);
+                            if (!intellObjects.TryGetValue(Name, out selectedObject))
+                                continue;
                             string rotation = values[row, rotationCollumn].ToString();
                             
 
-                            if(selectedObject.Properties.GetProperty("Rotation").IsReadOnly == false)
+                            if(selectedObject.Properties.GetProperty("Rotation")?.IsReadOnly == false)
                                 selectedObject.Properties.SetPropertyValue("Rotation", rotation);
                         }
                     }
 
-                    if (soloCollumn > 0)
+                    if (soloCollumn > 0 && nameCollumn > 0)
                     {
                         for (int row = startRow; row <= range.Rows.Count; row++)
                         {
-                            if (values[row, typeCollumn] == null)
+                            if (values[row, typeCollumn] == null || values[row, nameCollumn] == null || values[row, soloCollumn] == null)
                                 continue;
 
                             string Name = values[row, nameCollumn].ToString().Trim();
                             IIntelligentObject selectedObject;
-                            intellObjects.TryGetValue(Name, out selectedObject);
+                            if (!intellObjects.TryGetValue(Name, out selectedObject))
+                                continue;
                             string solo = values[row, soloCollumn].ToString();
                             
 
-                            if (selectedObject.Properties.GetProperty("Solo").IsReadOnly == false)
+                            if (selectedObject.Properties.GetProperty("Solo")?.IsReadOnly == false)
                                 selectedObject.Properties.SetPropertyValue("Solo", solo);
                         }
                     }
 
-                    if (groupQtyCollumn > 0)
+                    if (groupQtyCollumn > 0 && nameCollumn > 0)
                     {
                         for (int row = startRow; row <= range.Rows.Count; row++)
                         {
-                            if (values[row, typeCollumn] == null)
+                            if (values[row, typeCollumn] == null || values[row, nameCollumn] == null || values[row, groupQtyCollumn] == null)
                                 continue;
 
                             string Name = values[row, nameCollumn].ToString().Trim();
                             IIntelligentObject selectedObject;
-                            intellObjects.TryGetValue(Name, out selectedObject);
+                            if (!intellObjects.TryGetValue(Name, out selectedObject))
+                                continue;
                             string groupQty = values[row, groupQtyCollumn].ToString();
 
-                            if (selectedObject.Properties.GetProperty("GroupQuantity").IsReadOnly == false)
+                            if (selectedObject.Properties.GetProperty("GroupQuantity")?.IsReadOnly == false)
                                 selectedObject.Properties.SetPropertyValue("GroupQuantity", groupQty);
                         }
                     }
 
-                    if (shapeCollumn > 0)
+                    if (shapeCollumn > 0 && nameCollumn > 0)
                     {
                         for (int row = startRow; row <= range.Rows.Count; row++)
                         {
-                            if (values[row, typeCollumn] == null)
+                            if (values[row, typeCollumn] == null || values[row, nameCollumn] == null || values[row, shapeCollumn] == null)
                                 continue;
 
                             string Name = values[row, nameCollumn].ToString().Trim();
                             IIntelligentObject selectedObject;
-                            intellObjects.TryGetValue(Name, out selectedObject);
+                            if (!intellObjects.TryGetValue(Name, out selectedObject))
+                                continue;
                             string shape = values[row, shapeCollumn].ToString();
 
-                            if (selectedObject.Properties.GetProperty("Shape").IsReadOnly == false)
+                            if (selectedObject.Properties.GetProperty("Shape")?.IsReadOnly == false)
                                 selectedObject.Properties.SetPropertyValue("Shape", shape);
                         }
                     }
@@ -564,7 +576,7 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
 
                         // An existing object named "<FromNode>_<ToNode>" is also treated as an
                         // existing link. That row is counted and skipped.
-                        nameForCheck = $"{values[row, fromNodeCollumn].ToString()}_{values[row, toNodeCollumn].ToString()}";
+                        nameForCheck = $"{values[row, fromNodeCollumn]}_{values[row, toNodeCollumn]}";
 
                         if (intellObjects.Contains(nameForCheck))
                         {
@@ -586,13 +598,13 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
 
                         // FromNode and ToNode must be in the form "ObjectName.NodeLabel" to be
                         // parsed.
-                        FacilityNode fromNode = GenerateFacilityNode(values[row, fromNodeCollumn].ToString());
+                        FacilityNode fromNode = GenerateFacilityNode($"{values[row, fromNodeCollumn]}");
                         if (fromNode == null)
                         {
                             logMessages.Add("Invalid format in spreadsheet for FromNode, skipping link creation: " + values[row, fromNodeCollumn]);
                             continue;
                         }
-                        FacilityNode toNode = GenerateFacilityNode(values[row, toNodeCollumn].ToString());
+                        FacilityNode toNode = GenerateFacilityNode($"{values[row, toNodeCollumn]}");
                         if (toNode == null)
                         {
                             logMessages.Add("Invalid format in spreadsheet for ToNode, skipping link creation: " + values[row, toNodeCollumn]);
@@ -642,7 +654,7 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
                         {
                             // Length is parsed as a double and written back as text. A cell that
                             // does not parse leaves the default length and adds a log entry.
-                            bool lengthSuccess = Double.TryParse(values[row, lengthCollumn].ToString(), out double number);
+                            bool lengthSuccess = Double.TryParse($"{values[row, lengthCollumn]}", out double number);
                             if (lengthSuccess)
                                 link.Properties.SetPropertyValue("Length", number.ToString());
                             else
@@ -651,10 +663,10 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
                         if (displayTypeCollumn > 0)
                         {
                             //Set the display type
-                            link.Properties.SetPropertyValue("DisplayType", values[row, displayTypeCollumn].ToString());
+                            link.Properties.SetPropertyValue("DisplayType", $"{values[row, displayTypeCollumn]}");
                             // Success is judged by reading the value back. If the model rejects
                             // the text, the stored value differs and the failure is logged.
-                            if (link.Properties.GetPropertyValue("DisplayType").ToString() != values[row, displayTypeCollumn].ToString())
+                            if (link.Properties.GetPropertyValue("DisplayType").ToString() != $"{values[row, displayTypeCollumn]}")
                                 logMessages.Add("Failed to set link display type to: " + values[row, displayTypeCollumn]);
                         }
                         // Only links created here, and the name matches above, add to the count.

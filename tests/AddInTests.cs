@@ -80,14 +80,27 @@ public class AddInTests
             Sheet("Objects Rules", "ObjectType,Name,PositionX,PositionY,StateLevel,TimeInSystem,Color",
                 "Robot,R,1,1",
                 "Server,S,1,1,Initial State,,red",
-                "Sink,K,1,1,,7")));
+                "Sink,K,1,1,,7"),
+            Sheet("Objects NoName", "ObjectType,PositionX,PositionY,SizeX", "Server,1,1,2"),
+            Sheet("Objects Empty", "ObjectType,Name,PositionX,PositionY,PositionZ,NodeLabel,SizeX,StateLevelInitial",
+                "Robot,R2,1,1,,,3",
+                "Server,E,1,2,,,,5",
+                "Server,,2,2,,,4",
+                "Sink,NoX,,3")));
 
         Assert.Contains("Sheet Objects NoType does not list object types. Skipping...", log);
         Assert.Contains("Sheet Objects NoPosition does not assign node position. Skipping...", log);
         Assert.Contains("Object type Robot does not exist in the active model (Skipped)", log);
         Assert.Contains("Couldn't find: Color -- skipping", log);
         Assert.Contains("Loaded 2 objects from Worksheet: Objects Rules", log);
-        Assert.Equal(new[] { "S", "K" }, model.Facility.IntelligentObjects.Select(o => o.ToString()));
+        Assert.Contains("Loaded 1 objects from Worksheet: Objects NoName", log);
+        Assert.Contains("Object Sink in row 6 of sheet Objects Empty has no position (Skipped)", log);
+        Assert.Contains("Loaded 2 objects from Worksheet: Objects Empty", log);
+        Assert.Equal(new[] { "S", "K", "Server2", "E", "Server4" }, model.Facility.IntelligentObjects.Select(o => o.ToString()));
+        // Empty cells leave their properties as they are; Z defaults to 0.
+        Assert.Equal("1,2,0", Value(model, "E", "Center"));
+        Assert.Equal("", Value(model, "E", "Nodes") + Value(model, "E", "SizeX"));
+        Assert.Equal("5", Value(model, "E", "StateLevelInitial"));
         // "Initial State" goes to the State property itself; a read-only property keeps its value.
         Assert.Equal("Initial State", Value(model, "S", "StateLevel"));
         Assert.Equal("", Value(model, "S", "StateLevelInitial"));
@@ -99,12 +112,15 @@ public class AddInTests
     {
         var model = new Model();
         var log = Execute(model, Workbook(
-            Sheet("Objects", "ObjectType,Name,PositionX,PositionY", "Source,Arrivals,0,0", "Sink,Exit,9,0"),
+            Sheet("Objects", "ObjectType,Name,PositionX,PositionY", "Source,Arrivals,0,0", "Sink,Exit,9,0", "Server,Drill,5,0"),
             Sheet("Links", "LinkType,Name,FromNode,ToNode,Length,DisplayType",
                 "Path,L1,Arrivals,Exit.Input,1,Line",
                 "Path,L2,Ghost.Output,Exit.Input,1,Line",
                 "Path,L3,Arrivals.Input,Exit.Input,1,Line",
-                "Path,L4,Arrivals.Output,Exit.Input,far,Zigzag")));
+                "Path,L4,Arrivals.Output,Exit.Input,far,Zigzag",
+                "Path,L5,,Exit.Input,1,Line",
+                "Path,L6,Exit.Input,,1,Line",
+                "Path,L7,Drill.Output,Exit.Input,,")));
 
         Assert.Equal(string.Join(Environment.NewLine,
             "Invalid format in spreadsheet for FromNode, skipping link creation: Arrivals",
@@ -112,9 +128,13 @@ public class AddInTests
             "Arrivals does not have a \"Input\" node. Skipping...",
             "Failed to set link length to: far",
             "Failed to set link display type to: Zigzag",
-            "Loaded 1 Links"), log.Substring(log.IndexOf("Invalid")));
+            "Invalid format in spreadsheet for FromNode, skipping link creation: ",
+            "Invalid format in spreadsheet for ToNode, skipping link creation: ",
+            "Failed to set link length to: ",
+            "Failed to set link display type to: ",
+            "Loaded 2 Links"), log.Substring(log.IndexOf("Invalid")));
         Assert.Equal("Default", Value(model, "Arrivals.Output_Exit.Input", "DisplayType"));
-        Assert.Single(model.Facility.IntelligentObjects.OfType<Link>());
+        Assert.Equal(2, model.Facility.IntelligentObjects.OfType<Link>().Count());
     }
 
     [Fact]
