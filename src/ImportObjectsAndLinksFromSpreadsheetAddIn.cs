@@ -74,6 +74,10 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
                 if (sheet.Name.Length < 5)
                     continue;
 
+                // A sheet whose used cells end in row 1 has no header row and is dropped too.
+                if (sheet.Cells.SpecialCells(Excel.XlCellType.xlCellTypeLastCell, Type.Missing).Row < 2)
+                    continue;
+
                 //The sheet is determined to be an object sheet by looking at the sheet name.
                 if (sheet.Name.Length >= 7)
                     if (String.Compare(sheet.Name.Substring(0, 7), "Objects") == 0)

@@ -65,7 +65,7 @@ public class AddInTests
         Assert.Equal("Canceled by user.", Execute(new Model(), null));
 
         var model = new Model();
-        Assert.Equal("Workbook contains no valid object or link worksheets.", Execute(model, Workbook(Sheet("Vertices", "X,Y", "1,2"))));
+        Assert.Equal("Workbook contains no valid object or link worksheets.", Execute(model, Workbook(Sheet("Vertices", "X,Y", "1,2"), Sheet("Links"))));
         Assert.Empty(model.Facility.IntelligentObjects);
         Assert.Empty(Application.OpenForms.OfType<StatusWindow>());
     }
