@@ -301,7 +301,7 @@ namespace ImportObjectsAndLinksFromSpreadsheetAddIn
                             // Center is built in three writes: "X," first, then Y is appended,
                             // then ",Z". For X=10, Y=5 and no Z column the result is "10,5,0".
                             if (xCollumn > 0)
-                                obj.Properties.SetPropertyValue("Center", X + "," + "");
+                                obj.Properties.SetPropertyValue("Center", X + ",");
 
                             if (yCollumn > 0)
                                 obj.Properties.SetPropertyValue("Center", obj.Properties.GetPropertyValue("Center") + Y);
